@@ -33,6 +33,12 @@ namespace ForgeOfPotentialRepair
 			}
 		}
 
+		internal static bool IsOn(ForgeFeature feature)
+		{
+			ForgeRules? rules = EffectiveRules;
+			return rules.HasValue && rules.Value.Has(feature);
+		}
+
 		internal static void ApplyPatches(Harmony harmony)
 		{
 			// Track the active network object from startup until it is destroyed.

@@ -41,8 +41,7 @@ namespace ForgeOfPotentialRepair
 		// Called where the Forge would destroy the item; true means it was refined instead.
 		internal static bool RestoreItem(ItemDrop.ItemData item, Player player)
 		{
-			ForgeRules? rules = ForgeNetwork.EffectiveRules;
-			if (!rules.HasValue || !rules.Value.Has(ForgeFeature.BadLuckProtection))
+			if (!ForgeNetwork.IsOn(ForgeFeature.BadLuckProtection))
 			{
 				return false;
 			}
@@ -63,10 +62,9 @@ namespace ForgeOfPotentialRepair
 
 		private static bool CheckCap(Upgrader __instance, Player player)
 		{
-			ForgeRules? rules = ForgeNetwork.EffectiveRules;
 			ItemDrop.ItemData item = __instance.m_upgradeItem;
-			if (rules.HasValue && rules.Value.Has(ForgeFeature.RefinementCap)
-				&& item.m_quality >= item.m_shared.m_maxQuality + rules.Value.ExtraLevels)
+			if (ForgeNetwork.IsOn(ForgeFeature.RefinementCap)
+				&& item.m_quality >= item.m_shared.m_maxQuality + ForgeNetwork.EffectiveRules.Value.ExtraLevels)
 			{
 				player.Message(MessageHud.MessageType.Center, item.m_shared.m_name + " is at the refinement cap (quality " + item.m_quality + ")");
 				return false;
@@ -76,8 +74,7 @@ namespace ForgeOfPotentialRepair
 
 		private static bool AllowGlow()
 		{
-			ForgeRules? rules = ForgeNetwork.EffectiveRules;
-			return !rules.HasValue || !rules.Value.Has(ForgeFeature.HideForgeGlow);
+			return !ForgeNetwork.IsOn(ForgeFeature.HideForgeGlow);
 		}
 	}
 }

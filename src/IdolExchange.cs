@@ -33,9 +33,8 @@ namespace ForgeOfPotentialRepair
 
 		private static void ShowExchanges(InventoryGui __instance)
 		{
-			ForgeRules? rules = ForgeNetwork.EffectiveRules;
-			bool promotion = rules.HasValue && rules.Value.Has(ForgeFeature.IdolPromotion);
-			bool conversion = rules.HasValue && rules.Value.Has(ForgeFeature.IdolConversion);
+			bool promotion = ForgeNetwork.IsOn(ForgeFeature.IdolPromotion);
+			bool conversion = ForgeNetwork.IsOn(ForgeFeature.IdolConversion);
 			CraftingStation station = Player.m_localPlayer ? Player.m_localPlayer.GetCurrentCraftingStation() : null;
 			if (!(promotion || conversion) || !station || !station.GetComponent<Upgrader>())
 			{

@@ -12,15 +12,11 @@ namespace BepInEx
 	[AttributeUsage(AttributeTargets.Class)]
 	public sealed class BepInPlugin : Attribute
 	{
-		public string GUID { get; }
 		public string Name { get; }
-		public string Version { get; }
 
 		public BepInPlugin(string guid, string name, string version)
 		{
-			GUID = guid;
 			Name = name;
-			Version = version;
 		}
 	}
 
@@ -61,12 +57,10 @@ namespace BepInEx.Configuration
 
 	public sealed class ConfigDescription
 	{
-		public string Description { get; }
 		public AcceptableValueBase AcceptableValues { get; }
 
 		public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
 		{
-			Description = description;
 			AcceptableValues = acceptableValues;
 		}
 	}
