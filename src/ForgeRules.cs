@@ -34,7 +34,7 @@ namespace ForgeOfPotentialRepair
 		{
 			// Any flag bit above the lowest five is rejected. The extra levels must lie within
 			// 0–100, the same range the config allows.
-			if (protocol != Protocol || (flags & ~31) != 0
+			if (protocol != Protocol || (flags & ~(int)KnownFeatures) != 0
 				|| extraLevels < 0 || extraLevels > MaximumExtraLevels)
 			{
 				return null;
