@@ -28,7 +28,7 @@ namespace ForgeOfPotentialRepair
 			get
 			{
 				return Session.IsHost
-					? (ForgeRules?)Plugin.Settings.GetRules()
+					? Plugin.Settings.GetRules()
 					: Session.RemoteRules;
 			}
 		}
