@@ -55,21 +55,21 @@ namespace ForgeOfPotentialRepair
 
 			// The success branch ends with the last unconditional jump before
 			// the break check.
-			int destructionBranch = breakChecks[0] - 1;
+			int successExit = breakChecks[0] - 1;
 			// This walks back from the break check to the jump that ends the success branch.
-			while (destructionBranch > success && !IsUnconditionalBranch(original[destructionBranch]))
+			while (successExit > success && !IsUnconditionalBranch(original[successExit]))
 			{
-				destructionBranch--;
+				successExit--;
 			}
 			error = "The Forge success and destruction branches do not reach the same completion instruction.";
-			if (!IsBranch(original[destructionBranch], out Label destructionFinish))
+			if (!IsBranch(original[successExit], out Label successFinish))
 			{
 				return false;
 			}
 
-			int successFinish = FindUniqueTarget(original, finish);
+			int completion = FindUniqueTarget(original, finish);
 			// Both exits must target the same single instruction, which lies after the failed log.
-			if (successFinish <= failed || successFinish != FindUniqueTarget(original, destructionFinish))
+			if (completion <= failed || completion != FindUniqueTarget(original, successFinish))
 			{
 				return false;
 			}
@@ -87,15 +87,15 @@ namespace ForgeOfPotentialRepair
 			// does not break.
 			CodeInstruction comparison = original[broken - 1];
 			if (comparison.opcode.FlowControl != FlowControl.Cond_Branch
-				|| !(comparison.operand is Label failedBreakEquals)
-				|| !original[failed].labels.Contains(failedBreakEquals))
+				|| !(comparison.operand is Label noBreak)
+				|| !original[failed].labels.Contains(noBreak))
 			{
 				return false;
 			}
 
 			// Between the success exit and the break report, only the break
 			// comparison itself may jump.
-			if (original.Skip(destructionBranch + 1).Take(broken - destructionBranch - 1)
+			if (original.Skip(successExit + 1).Take(broken - successExit - 1)
 				.Any(i => i.opcode.FlowControl == FlowControl.Branch
 					|| (i.opcode.FlowControl == FlowControl.Cond_Branch && i != comparison)))
 			{
