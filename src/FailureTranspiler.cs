@@ -115,7 +115,7 @@ namespace ForgeOfPotentialRepair
 			// Labels on the block's first instruction are left out, because they move to the guard
 			// below.
 			HashSet<Label> destructionLabels = new HashSet<Label>(original.Skip(broken + 1)
-				.Take(failed - broken - 1).SelectMany(i => (IEnumerable<Label>)i.labels));
+				.Take(failed - broken - 1).SelectMany(i => i.labels));
 			for (int i = 0; i < original.Count; i++)
 			{
 				if (i >= broken && i < failed)
