@@ -11,7 +11,7 @@ namespace ForgeOfPotentialRepair
 		internal enum Problem { None, MissingIdol, MissingCatalyst, NoSpace };
 
 		private readonly ItemDrop.ItemData product;
-		private readonly List<ValueTuple<ItemDrop.ItemData, int>> debits = new List<ValueTuple<ItemDrop.ItemData, int>>();
+		private readonly List<(ItemDrop.ItemData Stack, int Amount)> debits = new List<(ItemDrop.ItemData Stack, int Amount)>();
 		private ItemDrop.ItemData destination;
 
 		internal bool Cheated { get { return product.m_cheated; } }
@@ -50,11 +50,11 @@ namespace ForgeOfPotentialRepair
 				// A full stack is normally left untouched. If debiting it creates
 				// the first free slot, Valheim's later stacking must keep the
 				// manually constructed product in that same slot.
-				ValueTuple<ItemDrop.ItemData, int> freedStack = plan.debits.Find(
-					debit => debit.Item1.m_stack == debit.Item2);
-				if (freedStack.Item1 != null)
+				(ItemDrop.ItemData Stack, int Amount) freedStack = plan.debits.Find(
+					debit => debit.Stack.m_stack == debit.Amount);
+				if (freedStack.Stack != null)
 				{
-					product.m_gridPos = freedStack.Item1.m_gridPos;
+					product.m_gridPos = freedStack.Stack.m_gridPos;
 				}
 				else if (!FindFreeSlot(inventory, out product.m_gridPos))
 				{
@@ -82,7 +82,7 @@ namespace ForgeOfPotentialRepair
 				}
 
 				int amount = Math.Min(item.m_stack, remaining);
-				debits.Add(ValueTuple.Create(item, amount));
+				debits.Add((item, amount));
 				// Create changes the product's cheated flag and grid position even when it returns
 				// null.
 				product.m_cheated |= item.m_cheated;
@@ -127,12 +127,12 @@ namespace ForgeOfPotentialRepair
 			// Commit applies the recorded amounts blindly. The inventory must not change between
 			// Create and Commit.
 			List<ItemDrop.ItemData> items = inventory.GetAllItems();
-			foreach (ValueTuple<ItemDrop.ItemData, int> debit in debits)
+			foreach ((ItemDrop.ItemData Stack, int Amount) debit in debits)
 			{
-				debit.Item1.m_stack -= debit.Item2;
-				if (debit.Item1.m_stack == 0)
+				debit.Stack.m_stack -= debit.Amount;
+				if (debit.Stack.m_stack == 0)
 				{
-					items.Remove(debit.Item1);
+					items.Remove(debit.Stack);
 				}
 			}
 			if (destination == null)
